@@ -233,8 +233,9 @@ public class NetworkController : MonoBehaviour
     public void ConstantlyUpdateOnlineStat()
     {
         // StillUpdating keeps the 5-second timer from starting a second presence update while one
-        // is still running. It is cleared only when the database write completes.
-        if (StillUpdating == false)
+        // is still running. It is cleared only when the database write completes, so no update
+        // starts before there is a username to write under.
+        if (StillUpdating == false && !String.IsNullOrEmpty(GameManager.Instance.mainGameSettings.Username))
         {
             StartCoroutine("UpdateTimeNow");
             StillUpdating = true;
@@ -541,6 +542,17 @@ public class NetworkController : MonoBehaviour
         else
         {
         }
+
+        // Once joining is over and the start relay has reached every joiner, the host stops
+        // listening and removes its listing. ServerID stays: it names the game's session.
+        if (snapshot.Child("JoiningOver").Value.ToString() == "True" &&
+            int.Parse(snapshot.Child("PlayersRecievedStartResponse").Value.ToString()) == HowManyPlayersAlreadyJoined)
+        {
+            FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress)
+                .ValueChanged -= HandleOnRecievedNewPlayer;
+            CancelInvoke("StartUpdatingTheServerTime");
+            FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress).RemoveValueAsync();
+        }
     }
 
     private IEnumerator UpdatePlayersToStartGettingReady()
@@ -614,8 +626,10 @@ public class NetworkController : MonoBehaviour
 
     private IEnumerator DeleteServerNow()
     {
-        // The periodic UpdatedDate write is cancelled before the entry is removed, so it does not
-        // write into the removed path.
+        // The host's listener and the periodic UpdatedDate write are stopped before the entry is
+        // removed, so neither acts on the removed path.
+        FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress)
+            .ValueChanged -= HandleOnRecievedNewPlayer;
         CancelInvoke("StartUpdatingTheServerTime");
         bool stat = false;
         FirebaseDatabase.DefaultInstance
@@ -1020,12 +1034,15 @@ public class NetworkController : MonoBehaviour
         string Joiner1Name = string.Empty,Joiner2Name = string.Empty,Joiner3Name = string.Empty;
         int val = 0;
 
-        // A removed server gives an empty snapshot. The menu goes back to screen 0, but the reads
-        // below still run.
-        if (snapshot == null)
+        // A removed server gives a snapshot whose Value is null. The joiner stops listening and the
+        // menu goes back to screen 0.
+        if (snapshot.Value == null)
         {
             print("The host has closed the server");
+            FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress)
+                .ValueChanged -= HandleOnRecievedNewPlayerInJoining;
             MainMenuController.Instance.ShowCertainMenu(0);
+            return;
         }
 
         if (int.Parse(snapshot.Child("AmountOfPlayersAlreadyJoined").Value.ToString()) <= 4)
@@ -1082,8 +1099,10 @@ public class NetworkController : MonoBehaviour
             if (int.Parse(snapshot.Child("PlayersRecievedStartResponse").Value.ToString()) ==
                 int.Parse(snapshot.Child("AmountOfPlayersAlreadyJoined").Value.ToString()))
             {
-                // The joiner sets up at its own DeviceLoc and listens to the session nodes that
-                // the host's play writes to.
+                // The joiner leaves the lobby's listener, sets up at its own DeviceLoc and listens
+                // to the session nodes that the host's play writes to.
+                FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress)
+                    .ValueChanged -= HandleOnRecievedNewPlayerInJoining;
                 GameManager.Instance.SetUpNewGameForSingleOnline(int.Parse(snapshot.Child("AmountOfPlayersAlreadyJoined").Value.ToString()), GameManager.Instance.DeviceLoc);
                 InvokeRepeating("UpdateInGamePlayerTime",0f, 10f);
                 FirebaseDatabase.DefaultInstance.GetReference("GameSessions/"+GameManager.Instance.ServerID+"/PlayersRecievedResponse")
@@ -1253,8 +1272,6 @@ public class NetworkController : MonoBehaviour
                 else if (task.IsCompleted)
                 {
                     //Once you are sure the data has been sent to the cloud, go ahead and continue to the game play loop
-
-                    DeleteServer();
                     // The host always plays at position 0.
                     GameManager.Instance.SetUpNewGameForSingleOnline(NumberOfPlayers, 0);
                    
@@ -1286,11 +1303,12 @@ public class NetworkController : MonoBehaviour
         GameManager.Instance.HowManyPlayersHasResponed = int.Parse(snapshot.Value.ToString());
         int val = int.Parse(snapshot.Value.ToString());
             // With more than two players, only the device that ChangeTurn picks from the current
-            // count and turn passes the response on. With two players, only the first response,
-            // value 1, is passed on as 2.
+            // count and turn passes the response on, until every player has responded. With two
+            // players, only the first response, value 1, is passed on as 2.
             if (GameManager.Instance.NumberOfPlayers > 2)
             {
-                if (BoardManager.Instance.ChangeTurn(int.Parse((GameManager.Instance.HowManyPlayersHasResponed -1).ToString()), BoardManager.Instance.Turn) == GameManager.Instance.DeviceLoc)
+                if (val < GameManager.Instance.NumberOfPlayers &&
+                    BoardManager.Instance.ChangeTurn(int.Parse((GameManager.Instance.HowManyPlayersHasResponed -1).ToString()), BoardManager.Instance.Turn) == GameManager.Instance.DeviceLoc)
                 {
                     StartCoroutine(UpdateThePlayersHasRecievedResponseVariable(val+1));
                 }
@@ -1311,6 +1329,11 @@ public class NetworkController : MonoBehaviour
         }
 
         DataSnapshot snapshot = args.Snapshot;
+        // Acts on a shared card only: the call made when the handler is added finds none yet.
+        if (snapshot.Value == null || snapshot.Value.ToString() == String.Empty)
+        {
+            return;
+        }
 
         byte who = GetWhoTheSharedCardBelongTo(snapshot.Value.ToString());
         string CardType = GetTheCardThatwasShared(snapshot.Value.ToString());
