@@ -134,9 +134,9 @@ namespace UnityEngine
         {
             // Coroutines started during this frame are first resumed in the next one.
             List<Routine> resumed = Copy(routines, false);
-            foreach (Action action in Copy(posted, true)) Guard(action);
             foreach (MonoBehaviour behaviour in Copy(starting, true))
                 if (Alive(behaviour)) Guard(() => Call(behaviour, "Start"));
+            foreach (Action action in Copy(posted, true)) Guard(action);
             foreach (Repeating invoke in Copy(repeating, false))
             {
                 lock (gate)
