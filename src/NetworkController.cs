@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.UI;
 using Firebase;
@@ -548,10 +549,7 @@ public class NetworkController : MonoBehaviour
         if (snapshot.Child("JoiningOver").Value.ToString() == "True" &&
             int.Parse(snapshot.Child("PlayersRecievedStartResponse").Value.ToString()) == HowManyPlayersAlreadyJoined)
         {
-            FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress)
-                .ValueChanged -= HandleOnRecievedNewPlayer;
-            CancelInvoke("StartUpdatingTheServerTime");
-            FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress).RemoveValueAsync();
+            RemoveTheListing();
         }
     }
 
@@ -624,17 +622,24 @@ public class NetworkController : MonoBehaviour
         StartCoroutine("DeleteServerNow");
     }
 
-    private IEnumerator DeleteServerNow()
+    /// <summary>
+    /// The host's listener and the periodic UpdatedDate write are stopped before the entry is
+    /// removed, so neither acts on the removed path.
+    /// </summary>
+    private Task RemoveTheListing()
     {
-        // The host's listener and the periodic UpdatedDate write are stopped before the entry is
-        // removed, so neither acts on the removed path.
         FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress)
             .ValueChanged -= HandleOnRecievedNewPlayer;
         CancelInvoke("StartUpdatingTheServerTime");
-        bool stat = false;
-        FirebaseDatabase.DefaultInstance
+        return FirebaseDatabase.DefaultInstance
             .GetReference("Servers/" + ServerAddress)
-            .RemoveValueAsync().ContinueWith((task) =>
+            .RemoveValueAsync();
+    }
+
+    private IEnumerator DeleteServerNow()
+    {
+        bool stat = false;
+        RemoveTheListing().ContinueWith((task) =>
             {
                 if (task.Exception != null)
                 {
