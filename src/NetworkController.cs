@@ -7,6 +7,7 @@ using UnityEngine.UI;
 using Firebase;
 using Firebase.Auth;
 using Firebase.Database;
+using Firebase.Extensions;
 public class NetworkController : MonoBehaviour
 {
     #region PUBLIC_VARIABLES
@@ -349,7 +350,7 @@ public class NetworkController : MonoBehaviour
         FirebaseDatabase.DefaultInstance
             .GetReference("Servers")
             .GetValueAsync()
-            .ContinueWith((task) =>
+            .ContinueWithOnMainThread((task) =>
             {
                 if (task.Exception != null)
                 {
@@ -409,7 +410,7 @@ public class NetworkController : MonoBehaviour
             MainMenuController.Instance.HostingGameInfoDisplay.text = "Creating Server";
             MainMenuController.Instance.HostingInstructionText.text = "Please Wait";
             FirebaseDatabase.DefaultInstance.GetReference("Servers/" + pos)
-                .SetRawJsonValueAsync(JsonUtility.ToJson(newServer)).ContinueWith((task) =>
+                .SetRawJsonValueAsync(JsonUtility.ToJson(newServer)).ContinueWithOnMainThread((task) =>
                 {
                     if (task.Exception != null)
                     {
@@ -557,7 +558,7 @@ public class NetworkController : MonoBehaviour
     {
         bool stat = false;
         FirebaseDatabase.DefaultInstance
-            .GetReference("Servers/" + ServerAddress + "/PlayersRecievedStartResponse").SetValueAsync("1").ContinueWith(
+            .GetReference("Servers/" + ServerAddress + "/PlayersRecievedStartResponse").SetValueAsync("1").ContinueWithOnMainThread(
                 task =>
                 {
                     if (task.Exception != null)
@@ -599,7 +600,7 @@ public class NetworkController : MonoBehaviour
 
             UpdatedVal["UpdatedDate"] = newTime;
             FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress).UpdateChildrenAsync(UpdatedVal)
-                .ContinueWith(task =>
+                .ContinueWithOnMainThread(task =>
                 {
                     if (task.Exception != null)
                     {
@@ -639,7 +640,7 @@ public class NetworkController : MonoBehaviour
     private IEnumerator DeleteServerNow()
     {
         bool stat = false;
-        RemoveTheListing().ContinueWith((task) =>
+        RemoveTheListing().ContinueWithOnMainThread((task) =>
             {
                 if (task.Exception != null)
                 {
@@ -714,7 +715,7 @@ public class NetworkController : MonoBehaviour
             //We just keep counting, once a value is found, return it and display the info in the new server button
             FirebaseDatabase.DefaultInstance
                 .GetReference("Servers")
-                .GetValueAsync().ContinueWith((task) =>
+                .GetValueAsync().ContinueWithOnMainThread((task) =>
                 {
                     if (task.Exception != null)
                     {
@@ -789,7 +790,7 @@ public class NetworkController : MonoBehaviour
         FirebaseDatabase.DefaultInstance
             .GetReference("UsersAccounts")
             .GetValueAsync()
-            .ContinueWith(task =>
+            .ContinueWithOnMainThread(task =>
             {
                 if (task.Exception != null)
                 {
@@ -830,7 +831,7 @@ public class NetworkController : MonoBehaviour
         {
             
             FirebaseDatabase.DefaultInstance.GetReference("UsersAccounts/" + pos)
-                .SetRawJsonValueAsync(JsonUtility.ToJson(newUser)).ContinueWith((task) =>
+                .SetRawJsonValueAsync(JsonUtility.ToJson(newUser)).ContinueWithOnMainThread((task) =>
                 {
                     if (task.Exception != null)
                     {
@@ -871,7 +872,7 @@ public class NetworkController : MonoBehaviour
         ServerAddress = val;
         
         FirebaseDatabase.DefaultInstance.GetReference("Servers/" + val).GetValueAsync()
-            .ContinueWith((task) =>
+            .ContinueWithOnMainThread((task) =>
             {
                 if (task.Exception != null)
                 {
@@ -1126,7 +1127,7 @@ public class NetworkController : MonoBehaviour
         // Writes the received value plus one, which hands the turn to the next device in the
         // relay.
         newValues["PlayersRecievedStartResponse"] = val + 1;
-        FirebaseDatabase.DefaultInstance.GetReference("Servers/"+ServerAddress).UpdateChildrenAsync(newValues).ContinueWith(task =>
+        FirebaseDatabase.DefaultInstance.GetReference("Servers/"+ServerAddress).UpdateChildrenAsync(newValues).ContinueWithOnMainThread(task =>
         {
             if (task.Exception != null)
             {
@@ -1174,7 +1175,7 @@ public class NetworkController : MonoBehaviour
         Dictionary<string, object> newVal = new Dictionary<string, object>();
         newVal["AmountOfPlayersAlreadyJoined"] = UpdateVal;
         FirebaseDatabase.DefaultInstance.GetReference("Servers/" + num).UpdateChildrenAsync(newVal)
-            .ContinueWith((task) =>
+            .ContinueWithOnMainThread((task) =>
             {
                 if (task.Exception != null)
                 {
@@ -1207,7 +1208,7 @@ public class NetworkController : MonoBehaviour
         bool stat = false;
         FirebaseDatabase.DefaultInstance
             .GetReference("Servers/" + ServerAddress + "/AmountOfPlayersAlreadyJoined")
-            .GetValueAsync().ContinueWith((task) =>
+            .GetValueAsync().ContinueWithOnMainThread((task) =>
             {
                 if (task.Exception != null)
                 {
@@ -1233,7 +1234,7 @@ public class NetworkController : MonoBehaviour
         //Update: JoiningOver to true. Meaning we cannot join this server again AND 
         //update the PlayerRecieved response to 1
         FirebaseDatabase.DefaultInstance.GetReference("Servers/" + ServerAddress).UpdateChildrenAsync(newValue)
-            .ContinueWith((task) =>
+            .ContinueWithOnMainThread((task) =>
             {
                 if (task.Exception != null)
                 {
@@ -1267,7 +1268,7 @@ public class NetworkController : MonoBehaviour
 
         FirebaseDatabase.DefaultInstance
             .GetReference("GameSessions/" + GameManager.Instance.ServerID)
-            .SetRawJsonValueAsync(JsonUtility.ToJson(newGame)).ContinueWith(task =>
+            .SetRawJsonValueAsync(JsonUtility.ToJson(newGame)).ContinueWithOnMainThread(task =>
             {
                 if (task.Exception != null)
                 {
@@ -1405,7 +1406,7 @@ public class NetworkController : MonoBehaviour
         UpdateVal["PlayersRecievedResponse"] = val;
         FirebaseDatabase.DefaultInstance.GetReference("GameSessions/" + GameManager.Instance.ServerID)
             .UpdateChildrenAsync(UpdateVal)
-            .ContinueWith(task =>
+            .ContinueWithOnMainThread(task =>
             {
                 if (task.Exception != null)
                 {
@@ -1444,7 +1445,7 @@ public class NetworkController : MonoBehaviour
         UpdateVal["Player"+(GameManager.Instance.DeviceLoc +1)+ "UpdatedTime"] = newTime;
         FirebaseDatabase.DefaultInstance.GetReference("GameSessions/" + GameManager.Instance.ServerID)
             .UpdateChildrenAsync(UpdateVal)
-            .ContinueWith(task =>
+            .ContinueWithOnMainThread(task =>
             {
                 if (task.Exception != null)
                 {
@@ -1469,7 +1470,7 @@ public class NetworkController : MonoBehaviour
         UpdateVal["PlayersRecievedResponse"] = 1;
         FirebaseDatabase.DefaultInstance.GetReference("GameSessions/" + GameManager.Instance.ServerID)
             .UpdateChildrenAsync(UpdateVal)
-            .ContinueWith(task =>
+            .ContinueWithOnMainThread(task =>
             {
                 if (task.Exception != null)
                 {

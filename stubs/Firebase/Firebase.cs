@@ -3,7 +3,7 @@
 // shared by every game instance on this machine, kept as an append-only log of writes in one file
 // (the FIREBASE_DB_FILE setting, else <temp folder>/<database host>.jsonl). Each instance replays
 // the log a few times a second and raises ValueChanged on the engine's main thread, once for each
-// write that changes a watched path's value.
+// write that changes a watched path's value; ContinueWithOnMainThread runs its continuation there too.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,6 +43,19 @@ namespace Firebase
         public static Task FixDependenciesAsync() => Task.CompletedTask;
 
         public static Task<DependencyStatus> CheckAndFixDependenciesAsync() => Task.FromResult(CheckDependencies());
+    }
+}
+
+namespace Firebase.Extensions
+{
+    public static class TaskExtension
+    {
+        // The continuation runs on the engine's main thread, at its next frame.
+        public static Task ContinueWithOnMainThread(this Task task, Action<Task> continuation) =>
+            task.ContinueWith(done => Engine.Post(() => continuation(done)));
+
+        public static Task ContinueWithOnMainThread<T>(this Task<T> task, Action<Task<T>> continuation) =>
+            task.ContinueWith(done => Engine.Post(() => continuation(done)));
     }
 }
 

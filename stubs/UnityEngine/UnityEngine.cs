@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine, which is not rebuilt here. It holds only what the game's scripts,
 // the Firebase stand-in and the start call, and a frame loop (Engine) that does the engine's part:
 // Awake at once, Start before the next frame, coroutines, InvokeRepeating and OnApplicationQuit.
-// In place of a renderer, what the screen would show is printed as lines.
+// In place of a renderer, what the screen would show is printed as lines. As in the engine, its API
+// (Debug.Log aside) throws when called from another thread once the frame loop runs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -41,6 +42,7 @@ namespace UnityEngine
 
         public T AddComponent<T>() where T : Component, new()
         {
+            Engine.MainThreadOnly("AddComponent");
             T component = new T { name = name, gameObject = this };
             if (component is MonoBehaviour behaviour) Engine.Add(behaviour);
             return component;
@@ -48,6 +50,7 @@ namespace UnityEngine
 
         public void SetActive(bool value)
         {
+            Engine.MainThreadOnly("SetActive");
             if (activeSelf != value) Engine.Show(name + (value ? " shown" : " hidden"));
             activeSelf = value;
         }
@@ -73,8 +76,8 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The engine's frame loop, in the stand-in only. It runs on the thread that calls Run; calls
-    /// made on other threads, such as Firebase task continuations, wait for its next frame.
+    /// The engine's frame loop, in the stand-in only. It runs on the thread that calls Run; actions
+    /// posted from other threads run at its next frame.
     /// </summary>
     public static class Engine
     {
@@ -107,6 +110,12 @@ namespace UnityEngine
         static bool Alive(MonoBehaviour behaviour) => !behaviour.destroyed && !behaviour.gameObject.destroyed;
 
         internal static void Show(string line) => Console.WriteLine(line);
+
+        internal static void MainThreadOnly(string member)
+        {
+            if (mainThread != null && Thread.CurrentThread != mainThread)
+                throw new InvalidOperationException(member + " can only be called from the main thread");
+        }
 
         /// <summary>Runs the action on the frame loop's thread at its next frame.</summary>
         public static void Post(Action action)
@@ -194,12 +203,11 @@ namespace UnityEngine
             Guard(() => Call(behaviour, "Awake"));
         }
 
-        // On the frame loop's thread a coroutine runs at once up to its first yield, as in the engine.
+        // A coroutine runs at once up to its first yield, as in the engine.
         internal static void Start(MonoBehaviour owner, IEnumerator body)
         {
-            Routine routine = new Routine { owner = owner, body = body };
-            if (Thread.CurrentThread == mainThread) Step(routine);
-            else Post(() => Step(routine));
+            MainThreadOnly("StartCoroutine");
+            Step(new Routine { owner = owner, body = body });
         }
 
         static void Step(Routine routine)
@@ -215,11 +223,13 @@ namespace UnityEngine
 
         internal static void Repeat(MonoBehaviour owner, string method, float time, float rate)
         {
+            MainThreadOnly("InvokeRepeating");
             lock (gate) repeating.Add(new Repeating { owner = owner, method = method, due = Now + time, rate = rate });
         }
 
         internal static void Cancel(MonoBehaviour owner, string method)
         {
+            MainThreadOnly("CancelInvoke");
             lock (gate) repeating.RemoveAll(invoke => invoke.owner == owner && invoke.method == method);
         }
     }
@@ -314,7 +324,11 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         // Scenes are not written here: loading one only shows that it was loaded.
-        public static void LoadScene(string sceneName) => Engine.Show("Scene " + sceneName + " loaded");
+        public static void LoadScene(string sceneName)
+        {
+            Engine.MainThreadOnly("LoadScene");
+            Engine.Show("Scene " + sceneName + " loaded");
+        }
     }
 }
 
@@ -346,6 +360,7 @@ namespace UnityEngine.UI
             get => shown;
             set
             {
+                Engine.MainThreadOnly("set_text");
                 if (shown != value) Engine.Show(name + ": " + value);
                 shown = value;
             }
