@@ -281,6 +281,9 @@ public class NetworkController : MonoBehaviour
             if (www.error != null)
             {
                 print("Error in checking time");
+                // Without the time nothing is written; the next tick tries again.
+                StillUpdating = false;
+                yield break;
             }
             
 
@@ -524,11 +527,13 @@ public class NetworkController : MonoBehaviour
             }
         }
 
-        // Starts the acknowledgement relay when the joined count reaches the host's target. A
-        // target of 0 never matches because the count must be above 0.
+        // Starts the acknowledgement relay once, when the joined count reaches the host's target
+        // and no acknowledgement is written yet. A target of 0 never matches because the count
+        // must be above 0.
         if (int.Parse(snapshot.Child("AmountOfPlayersAlreadyJoined").Value.ToString()) > 0 &&
             int.Parse(snapshot.Child("AmountOfPlayersAlreadyJoined").Value.ToString()) ==
-            AmountOfPlayersTheHostWants)
+            AmountOfPlayersTheHostWants &&
+            int.Parse(snapshot.Child("PlayersRecievedStartResponse").Value.ToString()) == 0)
         {
             StartCoroutine("UpdatePlayersToStartGettingReady");
         }
@@ -590,6 +595,7 @@ public class NetworkController : MonoBehaviour
         if (www.error != null)
         {
             print("Error in checking time");
+            yield break;
         }
 
         // Without a ServerID there is no hosted server, so only the time fetch happens.
@@ -644,7 +650,7 @@ public class NetworkController : MonoBehaviour
             {
                 if (task.Exception != null)
                 {
-                    StartCoroutine("CreateServerNow");
+                    StartCoroutine("DeleteServerNow");
                     stat = true;
                 }
                 else if (task.IsCompleted)
@@ -694,9 +700,9 @@ public class NetworkController : MonoBehaviour
                 else if (task.IsCompleted)
                 {
                     
-                    // Holds the total number of servers ever created. It is only used to decide
-                    // whether to scan.
-                    lastNumber = long.Parse(task.Result.Value.ToString());
+                    // Holds the total number of servers ever created, none before the first. It is
+                    // only used to decide whether to scan.
+                    lastNumber = long.Parse((task.Result.Value ?? 0).ToString());
                     Completed = true;
 
 
@@ -719,7 +725,7 @@ public class NetworkController : MonoBehaviour
                 {
                     if (task.Exception != null)
                     {
-                        StartCoroutine("DeleteServerNow");
+                        StartCoroutine("SearchForServersNow");
 
                         stat = true;
                     }
@@ -812,7 +818,6 @@ public class NetworkController : MonoBehaviour
                         if (snapshot.Child(i.ToString()).Value == null)
                         {
                             pos = i;
-                            ServerAddress = i;
                             break;
                         }
                         
@@ -835,8 +840,8 @@ public class NetworkController : MonoBehaviour
                 {
                     if (task.Exception != null)
                     {
-                       
-                        
+                        StartCoroutine(CreateAccountNow(nameToAdd));
+                        stat = true;
                     }
                     else
                     {
@@ -1079,7 +1084,7 @@ public class NetworkController : MonoBehaviour
             }
             else if(val < GameManager.Instance.DeviceLoc)
             {
-                MainMenuController.Instance.Player4Name.text = "Waiting for player 3 to join";
+                MainMenuController.Instance.Player4Name.text = "Waiting for player 4 to join";
             }
         }
         
@@ -1436,6 +1441,7 @@ public class NetworkController : MonoBehaviour
         if (www.error != null)
         {
             print("Error in checking time");
+            yield break;
         }
 
         string newTime = ConvertToTheNormalTime(www.text.ToString());

@@ -103,6 +103,9 @@ public class GameTests : IDisposable
     Device[] Lobby(params string[] names)
     {
         Device[] seats = names.Select(Account).ToArray();
+        // Before any server was ever created, a search finds no count and scans the list all the same.
+        seats[1].Type("search");
+        seats[1].Shows("Val 0");
         seats[0].Type("host 50");
         seats[0].Shows("HostingGameInfoDisplay: Server created");
         seats[0].Shows("HostingInstructionText: Waiting for another player to join the server..");
