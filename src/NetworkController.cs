@@ -61,9 +61,6 @@ public class NetworkController : MonoBehaviour
     // Initialize Firebase.
     public void InitializeFirebase()
     {
-        Firebase.Database.DatabaseReference databaseReference =
-            Firebase.Database.FirebaseDatabase.DefaultInstance.GetReferenceFromUrl("https://YOUR_PROJECT_ID.firebaseio.com");
-        
         reference = FirebaseDatabase.DefaultInstance.GetReferenceFromUrl("https://YOUR_PROJECT_ID.firebaseio.com");
        
 
@@ -273,7 +270,6 @@ public class NetworkController : MonoBehaviour
         // exists.
         if (!String.IsNullOrEmpty(GameManager.Instance.mainGameSettings.Username))
         {
-            bool CurrentStat = false;
             WWW www = new WWW("http://time-service.example/Date.php");
             yield return www;
 
@@ -291,7 +287,7 @@ public class NetworkController : MonoBehaviour
             
             bool stat = false;
 
-            string newTime = ConvertToTheNormalTime(www.text.ToString());
+            string newTime = ConvertToTheNormalTime(www.text);
              
             
             
@@ -401,7 +397,7 @@ public class NetworkController : MonoBehaviour
 
         // The creation time is stored with the server, cut at the first space by
         // ConvertToTheNormalTime.
-        string newTime = ConvertToTheNormalTime(www.text.ToString());
+        string newTime = ConvertToTheNormalTime(www.text);
 
         bool PassedSecondStage = false;
         if (CompleteStat)
@@ -546,9 +542,6 @@ public class NetworkController : MonoBehaviour
             MainMenuController.Instance.StartAnOnlineMatch(
                 HowManyPlayersAlreadyJoined);
         }
-        else
-        {
-        }
 
         // Once joining is over and the start relay has reached every joiner, the host stops
         // listening and removes its listing. ServerID stays: it names the game's session.
@@ -601,7 +594,7 @@ public class NetworkController : MonoBehaviour
         // Without a ServerID there is no hosted server, so only the time fetch happens.
         if (!String.IsNullOrEmpty(GameManager.Instance.ServerID))
         {
-            string newTime = ConvertToTheNormalTime(www.text.ToString());
+            string newTime = ConvertToTheNormalTime(www.text);
             Dictionary<string, object> UpdatedVal = new Dictionary<string, object>();
 
             UpdatedVal["UpdatedDate"] = newTime;
@@ -753,9 +746,8 @@ public class NetworkController : MonoBehaviour
                                 string CountTotal =
                                     snapshot.Child(i.ToString()).Child("AmountOfPlayersAlreadyJoined").Value
                                         .ToString();
-                                long val1 = i;
                                 print("i is " + i);
-                                MainMenuController.Instance.CreateNewServerButton(SeverName, Amount, val1, CountTotal);
+                                MainMenuController.Instance.CreateNewServerButton(SeverName, Amount, i, CountTotal);
 
                             }
                             else
@@ -896,7 +888,7 @@ public class NetworkController : MonoBehaviour
                             .ToString());
                     // The ServerID is taken from the server's ServerName, so both sides use the
                     // same GameSessions key.
-                    GameManager.Instance.ServerID = "" + snapshot.Child("ServerName").Value.ToString();
+                    GameManager.Instance.ServerID = snapshot.Child("ServerName").Value.ToString();
                     
                     //UPdate the name containers
                     MainMenuController.Instance.Player1Name.text =
@@ -1194,8 +1186,6 @@ public class NetworkController : MonoBehaviour
                 }
             });
         yield return new WaitUntil(predicate: () => stat);
-        // The coroutine ends here, so this assignment has no further effect.
-        stat = true;
     }
 
     #endregion
@@ -1319,7 +1309,7 @@ public class NetworkController : MonoBehaviour
             if (GameManager.Instance.NumberOfPlayers > 2)
             {
                 if (val < GameManager.Instance.NumberOfPlayers &&
-                    BoardManager.Instance.ChangeTurn(int.Parse((GameManager.Instance.HowManyPlayersHasResponed -1).ToString()), BoardManager.Instance.Turn) == GameManager.Instance.DeviceLoc)
+                    BoardManager.Instance.ChangeTurn(GameManager.Instance.HowManyPlayersHasResponed - 1, BoardManager.Instance.Turn) == GameManager.Instance.DeviceLoc)
                 {
                     StartCoroutine(UpdateThePlayersHasRecievedResponseVariable(val+1));
                 }
@@ -1444,7 +1434,7 @@ public class NetworkController : MonoBehaviour
             yield break;
         }
 
-        string newTime = ConvertToTheNormalTime(www.text.ToString());
+        string newTime = ConvertToTheNormalTime(www.text);
         Dictionary<string, object> UpdateVal = new Dictionary<string, object>();
         // The key is one-based from DeviceLoc, so the host, at 0, writes Player1UpdatedTime and
         // device 2 writes Player3UpdatedTime.
