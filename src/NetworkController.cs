@@ -270,7 +270,7 @@ public class NetworkController : MonoBehaviour
         // exists.
         if (!String.IsNullOrEmpty(GameManager.Instance.mainGameSettings.Username))
         {
-            WWW www = new WWW("http://time-service.example/Date.php");
+            WWW www = new WWW(TimeGetAddress);
             yield return www;
 
 
