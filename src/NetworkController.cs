@@ -694,7 +694,7 @@ public class NetworkController : MonoBehaviour
                 {
                     
                     // Holds the total number of servers ever created, none before the first. It is
-                    // only used to decide whether to scan.
+                    // not read: a successful read alone decides whether to scan.
                     lastNumber = long.Parse((task.Result.Value ?? 0).ToString());
                     Completed = true;
 
@@ -739,7 +739,7 @@ public class NetworkController : MonoBehaviour
                             if (snapshot.Child(i.ToString()).Value != null)
                             {
                                 print("Found at " + i);
-                                string SeverName = snapshot.Child(i.ToString()).Child("ServerName").Value.ToString();
+                                string ServerName = snapshot.Child(i.ToString()).Child("ServerName").Value.ToString();
                           
                                 string Amount = snapshot.Child(i.ToString()).Child("Stake").Value.ToString();
                                 
@@ -747,7 +747,7 @@ public class NetworkController : MonoBehaviour
                                     snapshot.Child(i.ToString()).Child("AmountOfPlayersAlreadyJoined").Value
                                         .ToString();
                                 print("i is " + i);
-                                MainMenuController.Instance.CreateNewServerButton(SeverName, Amount, i, CountTotal);
+                                MainMenuController.Instance.CreateNewServerButton(ServerName, Amount, i, CountTotal);
 
                             }
                             else
@@ -1149,18 +1149,18 @@ public class NetworkController : MonoBehaviour
     {
         string Address = string.Empty;
 
-        bool CommencingStatistics = false;
+        bool PastTheFirstSpace = false;
 
         for (int i = 0; i < val.Length; i++)
         {
-            if (CommencingStatistics == true)
+            if (PastTheFirstSpace == true)
             {
                 Address = Address + val[i];
             }
 
             if (val[i] == ' ')
             {
-                CommencingStatistics = true;
+                PastTheFirstSpace = true;
             }
         }
         print(Address);
@@ -1349,18 +1349,18 @@ public class NetworkController : MonoBehaviour
     {
         byte WhoTheCardShiftedTo = 0;
 
-        bool CommencingStatistics = false;
+        bool PastTheFirstSpace = false;
         string someone = string.Empty;
         for (int i = 0; i < val.Length; i++)
         {
-            if (CommencingStatistics == true)
+            if (PastTheFirstSpace == true)
             {
                 someone = someone + val[i];
             }
 
             if (val[i] == ' ')
             {
-                CommencingStatistics = true;
+                PastTheFirstSpace = true;
             }
         }
 
